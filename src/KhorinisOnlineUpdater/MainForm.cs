@@ -199,9 +199,9 @@ internal sealed class MainForm : Form
 
         try
         {
-            // Uses the current text box value, which may have been edited since verification while
-            // Launch stayed enabled.
-            UpdaterService.LaunchGame(_pathTextBox.Text, _verifiedManifest.Connect);
+            // Uses the root stored by the last successful verification, not the text box, which may
+            // have been edited since while Launch stayed enabled.
+            UpdaterService.LaunchGame(_settings.GothicRoot, _verifiedManifest.Connect);
             Close();
         }
         catch (Exception exception)
